@@ -395,8 +395,9 @@ namespace LicenseNS
 
         public int getDaysLeft()
         {
+            DateTime activationDate = getActivationDate();
             double t = TOTAL_DAYS_OF_TRIAL - DateTime.Now.Subtract(
-                getActivationDate()).TotalDays;
+                activationDate).TotalDays;
             return (int)Math.Ceiling(t);
         }
 
@@ -669,7 +670,7 @@ namespace LicenseNS
                         serverValidation = result_licenFile.ActivationDate;
                         if (!String.IsNullOrEmpty(serverValidation))
                         {
-                            this.setActivationDate(result_licenFile.License, serverValidation);
+                            this.setActivationDate(result_licenFile.Key, serverValidation);
                         }
 
                         licenseInfo = result_licenFile.LicenseInfo;

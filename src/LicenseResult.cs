@@ -1,0 +1,11 @@
+namespace LicenseNS
+{
+    public enum LicenseResult
+    {
+        WRONG,
+        VALID,
+        NO_CONNECTION,
+        EXPIRED,
+        MISSING_FILE
+    }
+}
