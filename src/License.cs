@@ -177,9 +177,9 @@ namespace LicenseNS
             {
                 try
                 {
-                    global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient test = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient("BasicHttpBinding_IBGSRegistrationService", ips[i]);
+                    global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient client = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient("BasicHttpBinding_IBGSRegistrationService", ips[i]);
                     
-                    test.setExpirationDate(licenseKey, softwareID, date);
+                    client.setExpirationDate(licenseKey, softwareID, date);
                     logSuccessful = true;
                 }
                 catch
@@ -230,10 +230,10 @@ namespace LicenseNS
                 if(serviceIP == null)//that means no connection test
                     ips = Util.getAvailableRegServiceIPS();
 
-                global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient[] rms = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient[ips.Length];
+                global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient[] clients = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient[ips.Length];
                 for (int i = 0; i < ips.Length; i++)
                 {
-                    rms[i] = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient("BasicHttpBinding_IBGSRegistrationService", ips[i]);
+                    clients[i] = new global::License.TELVOTRORegistrationService.TELVOTRORegistrationServiceClient("BasicHttpBinding_IBGSRegistrationService", ips[i]);
                 }
 
 
@@ -246,13 +246,13 @@ namespace LicenseNS
                     return false;
                 }
 
-                for (int i = 0; i < rms.Length && registrationSuccess == false; i++)
+                for (int i = 0; i < clients.Length && registrationSuccess == false; i++)
                 {
-                    var rm = rms[i];
+                    var client = clients[i];
                     try
                     {
 
-                        newLicense = rm.registerNew(serialKey, softwareID, encryptedSoftwareHardwareID, versionNr, isTrial);
+                        newLicense = client.registerNew(serialKey, softwareID, encryptedSoftwareHardwareID, versionNr, isTrial);
                         getActivationDate();
                         registrationSuccess = true;
                     }
@@ -262,7 +262,7 @@ namespace LicenseNS
                     }
                     finally
                     {
-                        rm.Close();
+                        client.Close();
                     }
                     
                 }
