@@ -294,7 +294,7 @@ namespace LicenseNS
 
         public bool DeactivateLicenseAndSafeReceipt(string dest)
         {
-            var writer = (CryptoWriter)null;
+            CryptoWriter writer = null;
             bool result = false;
 
             try
@@ -833,11 +833,11 @@ namespace LicenseNS
         /// <param name="dest"></param>
         public static void createRegistrationFile(string key, string softwareID, string dest)
         {
-            EncryptionFramework.Encryptor encrpytor = new EncryptionFramework.Encryptor();
+            EncryptionFramework.Encryptor encryptor = new EncryptionFramework.Encryptor();
             getSystemID1();
 
             string machineID = getMachineID(softwareID);
-            string validation = encrpytor.encrypt(encrpytor.encrypt(softwareID, null), machineID);
+            string validation = encryptor.encrypt(encryptor.encrypt(softwareID, null), machineID);
 
             CryptoWriter cr = new CryptoWriter(License.getKey(License.SEED1), License.getVector(License.SEED2), dest);
             cr.WriteLine(key);
